@@ -64,7 +64,7 @@ namespace FiddlerCap2
                         using (up) Task.WaitAny(s.CopyToAsync(up), up.CopyToAsync(s));
                         return;
                     }
-                    SslStream client = new SslStream(s), server = new SslStream(up, false, delegate { return true; });
+                    SslStream client = new SslStream(s), server = new SslStream(up);
                     client.AuthenticateAsServer(DecryptCert);
                     server.AuthenticateAsClient(host.Host);
                     s = client;
@@ -118,7 +118,6 @@ namespace FiddlerCap2
             return new BinaryReader(s).ReadBytes(m.Success ? int.Parse(m.Groups[1].Value) : 0);
         }
 
-        // Writes the sessions as a Session Archive Zip; returns how many it holds
         public int Save(string path)
         {
             using (ZipArchive saz = new ZipArchive(File.Create(path), ZipArchiveMode.Create))

@@ -52,10 +52,10 @@ public class CaptureProxyTests
         return new StreamReader(s).ReadToEnd();
     }
 
-    static Stream Connect(CaptureProxy proxy, int origin)
+    static Stream Connect(CaptureProxy proxy, string origin)
     {
         Stream s = new TcpClient("127.0.0.1", proxy.Start(0)).GetStream();
-        Write(s, "CONNECT 127.0.0.1:" + origin + " HTTP/1.1\r\n\r\n");
+        Write(s, "CONNECT " + origin + " HTTP/1.1\r\n\r\n");
         Assert.Equal("HTTP/1.1 200 Connection Established\r\n\r\n", CaptureProxy.ReadHead(s));
         return s;
     }
@@ -85,7 +85,7 @@ public class CaptureProxyTests
     public void TunnelsConnect()
     {
         var proxy = new CaptureProxy();
-        Stream s = Connect(proxy, Origin(false));
+        Stream s = Connect(proxy, "localhost:" + Origin(false));
         Assert.EndsWith("\r\n\r\nGET /t HTTP/1.1\r\n\r\n", Send(s, "GET /t HTTP/1.1\r\n\r\n"));
         Assert.StartsWith("CONNECT", Encoding.ASCII.GetString(proxy.Sessions.Single()[0]));
     }
@@ -93,12 +93,18 @@ public class CaptureProxyTests
     [Fact]
     public void DecryptsConnect()
     {
+        // Mono trusts Cert, which names localhost only
+        dynamic tls = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security").GetProperty("DefaultSettings").GetValue(null);
+        tls.TrustAnchors = new X509CertificateCollection { Cert };
         var proxy = new CaptureProxy { DecryptCert = Cert };
-        var s = new SslStream(Connect(proxy, Origin(true)), false, delegate { return true; });
-        s.AuthenticateAsClient("127.0.0.1");
+        var s = new SslStream(Connect(proxy, "localhost:" + Origin(true)));
+        s.AuthenticateAsClient("localhost");
         string got = Send(s, "GET /d HTTP/1.1\r\n\r\n");
         Assert.EndsWith("\r\n\r\nGET /d HTTP/1.1\r\nConnection: close\r\n\r\n", got);
         Assert.Equal(new[] { "GET /d HTTP/1.1\r\n\r\n", got }, proxy.Sessions.Last().Select(b => Encoding.ASCII.GetString(b)));
+        s = new SslStream(Connect(proxy, "127.0.0.1:" + Origin(true)));
+        s.AuthenticateAsClient("localhost");
+        Assert.Empty(Send(s, "GET /d HTTP/1.1\r\n\r\n"));
     }
 
     [Fact]
